@@ -35,7 +35,7 @@ public class Player : Humanoid
     // Runs each frame for the held weapon.
     public void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
     {
-        if (weapon.m_shared?.m_attack?.m_requiresReload == true && m_weaponLoaded != weapon) m_reloading = weapon;
+        if (weapon.m_shared.m_attack.m_requiresReload && m_weaponLoaded != weapon) m_reloading = weapon;
     }
 
     private void CancelReloadAction()

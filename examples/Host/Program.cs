@@ -19,9 +19,10 @@ foreach (ConfigSync sync in ConfigSync.Instances)
 }
 
 Player player = Player.m_localPlayer = new GameObject().AddComponent<Player>();
+GameObject grapplingPoint = new GameObject();
+grapplingPoint.AddComponent<GrapplingPoint>();
 GameObject grapplingShot = new GameObject();
-grapplingShot.AddComponent<Projectile>().m_spawnOnHit = new GameObject();
-grapplingShot.GetComponent<Projectile>().m_spawnOnHit.AddComponent<GrapplingPoint>();
+grapplingShot.AddComponent<Projectile>().m_spawnOnHit = grapplingPoint;
 
 foreach (ItemDrop.ItemData weapon in new[] { Weapon("Crossbow", null), Weapon("Hook", grapplingShot), Weapon("Grappling hook", null) })
 {
@@ -29,18 +30,16 @@ foreach (ItemDrop.ItemData weapon in new[] { Weapon("Crossbow", null), Weapon("H
     player.UpdateWeaponLoading(weapon, 0.02f);
     player.SetWeaponLoaded(weapon);
     Console.WriteLine($"{name}: taken out and loaded");
-    player.UnequipItem(weapon);
-    Console.WriteLine($"{name}: put away");
-    TakeOut(weapon);
+    PutAwayAndTakeOut(weapon);
     player.ResetLoadedWeapon();
     Console.WriteLine($"{name}: fired");
-    player.UnequipItem(weapon);
-    Console.WriteLine($"{name}: put away");
-    TakeOut(weapon);
+    PutAwayAndTakeOut(weapon);
 }
 
-void TakeOut(ItemDrop.ItemData weapon)
+void PutAwayAndTakeOut(ItemDrop.ItemData weapon)
 {
+    player.UnequipItem(weapon);
+    Console.WriteLine($"{weapon.m_shared.m_name}: put away");
     player.UpdateWeaponLoading(weapon, 0.02f);
     string state = player.IsWeaponLoaded(weapon) ? "came back loaded" : player.IsReloading() ? "a reload started" : "not loaded";
     Console.WriteLine($"{weapon.m_shared.m_name}: taken out again, {state}");

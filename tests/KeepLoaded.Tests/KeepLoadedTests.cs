@@ -46,9 +46,10 @@ namespace KeepLoaded.Tests
         [Fact]
         public void EachWeaponKindFollowsItsOwnSetting()
         {
+            GameObject grapplingPoint = new GameObject();
+            grapplingPoint.AddComponent<GrapplingPoint>();
             GameObject grapplingShot = new GameObject();
-            grapplingShot.AddComponent<Projectile>().m_spawnOnHit = new GameObject();
-            grapplingShot.GetComponent<Projectile>().m_spawnOnHit.AddComponent<GrapplingPoint>();
+            grapplingShot.AddComponent<Projectile>().m_spawnOnHit = grapplingPoint;
             ItemDrop.ItemData crossbow = Weapon("Crossbow");
             ItemDrop.ItemData hook = Weapon("Hook", grapplingShot);
             ItemDrop.ItemData namedHook = Weapon("Grappling hook");
